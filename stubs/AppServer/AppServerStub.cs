@@ -10,7 +10,7 @@ using KactusDiscovery;
 
 namespace AppServerStub
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true, UseSynchronizationContext = false)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class AppServerStub : IAppServerWcf
     {
         public static readonly Dictionary<string, List<object>> Tables = new Dictionary<string, List<object>>();
