@@ -34,8 +34,6 @@ namespace AppServerBridge
             try
             {
                 object _retorno;
-                // The retry handlers below pass the same ProviderName, Delta and OwnerData again,
-                // so a lost reply can make the server apply the same delta twice.
                 _retorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null from the service is turned into DBNull so the COM caller receives a
                 // variant it can test instead of an empty reference.
@@ -47,30 +45,21 @@ namespace AppServerBridge
             catch (FaultException ex)
             {
                 // Faults carry a server-side message and are passed on unchanged. Connection and
-                // timeout errors are retried once after reconnecting.
+                // timeout errors reconnect, but the delta is not sent again: the server may have
+                // applied it before the reply was lost.
                 throw new COMException(ex.Message);
             }
             catch(CommunicationException e)
             {
-                // The retry runs outside the try, so a second failure escapes as a raw WCF
+                // The reconnect runs outside the try, so its failure escapes as a raw WCF
                 // exception rather than a COMException.
                 InicializaServer();
-                object _retorno;
-                _retorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (_retorno == null)
-                    return DBNull.Value;
-                else
-                    return _retorno;
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (TimeoutException e)
             {
                 InicializaServer();
-                object _retorno;
-                _retorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (_retorno == null)
-                    return DBNull.Value;
-                else
-                    return _retorno;
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -535,25 +524,15 @@ namespace AppServerBridge
             }
             catch (CommunicationException e)
             {
-                // The SQL is sent again after reconnecting, so a statement the server already ran
-                // before the reply was lost will run a second time.
+                // The SQL is not sent again after reconnecting, since the server may already have
+                // run it before the reply was lost.
                 InicializaServer();
-                object[] _in = (object[])pDataIN;
-                object[] _from_server;
-                int _return;
-                _return = com.EjecutarSQL(_in, out _from_server, out pStError);
-                pDataOUT = _from_server;
-                return _return;
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (TimeoutException e)
             {
                 InicializaServer();
-                object[] _in = (object[])pDataIN;
-                object[] _from_server;
-                int _return;
-                _return = com.EjecutarSQL(_in, out _from_server, out pStError);
-                pDataOUT = _from_server;
-                return _return;
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Threading;
 using AppServerBridge;
+using AppServerBridge.ServiceReference;
+using KactusDiscovery;
 using Stub = AppServerStub.AppServerStub;
 using Xunit;
 
@@ -46,6 +48,66 @@ namespace AppServerBridge.Tests
         }
     }
 
+    // A stand-in of its own behind a relay: the relay passes connections on to it, but once
+    // DropReply is set it swallows the server's next reply and closes the connection, as when a
+    // reply is lost after the server ran the call.
+    public class ReplyDroppingRelay : IDisposable
+    {
+        public volatile bool DropReply;
+        public readonly int Port;
+        private TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private ServiceHost host = new ServiceHost(typeof(Stub));
+
+        public ReplyDroppingRelay()
+        {
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            int serverPort = StubServerFixture.FreePort();
+            KnownTypesSerializerBehavior.ApplyTo(host.AddServiceEndpoint(typeof(IAppServerWcf), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + Port + "/", new Uri("net.tcp://localhost:" + serverPort + "/")));
+            host.Open();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        TcpClient server = new TcpClient("localhost", serverPort);
+                        new Thread(() => Pump(client, server, false)) { IsBackground = true }.Start();
+                        new Thread(() => Pump(server, client, true)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private void Pump(TcpClient from, TcpClient to, bool replies)
+        {
+            byte[] buffer = new byte[65536];
+            try
+            {
+                int read;
+                while ((read = from.GetStream().Read(buffer, 0, buffer.Length)) > 0 && !(replies && DropReply))
+                    to.GetStream().Write(buffer, 0, read);
+            }
+            catch (Exception)
+            {
+            }
+            if (replies)
+                DropReply = false;
+            from.Close();
+            to.Close();
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            host.Close();
+        }
+    }
+
     public class AppServerClientTests : IClassFixture<StubServerFixture>, IDisposable
     {
         private StubServerFixture server;
@@ -57,11 +119,14 @@ namespace AppServerBridge.Tests
             this.server = server;
         }
 
-        // Sessions left open would use up the host's session limit.
+        // Sessions left open would use up the host's session limit. Mono's host drops a new
+        // connection from the client port of a session it has not yet finished closing, so the
+        // next test waits until the stand-in has closed these.
         public void Dispose()
         {
             foreach (AppServerClient client in clients)
                 client.Dispose();
+            Thread.Sleep(100);
         }
 
         private AppServerClient Connected(int port)
@@ -280,12 +345,41 @@ namespace AppServerBridge.Tests
 
             int recsOut;
             Assert.Equal(new object[] { "r1" }, GetRecords(records, "Reconnect", -1, out recsOut));
+
+            // Updates and SQL are not sent again; the lost session is reported, and the next call
+            // runs on the rebuilt session with the login replayed.
             int errorCount;
+            Assert.Throws<COMException>(() => updates.AS_ApplyUpdates("Reconnect", new object[] { "r2" }, 0, out errorCount, ref ownerData));
             Assert.Same(DBNull.Value, updates.AS_ApplyUpdates("Reconnect", new object[] { "r2" }, 0, out errorCount, ref ownerData));
             object dataOut;
             string error;
+            Assert.Throws<COMException>(() => sql.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
             Assert.True(sql.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error) > 0);
             Assert.Equal(new object[] { "SELECT 1" }, dataOut);
+        }
+
+        // The server ran the call but its reply was lost: the caller is told, and nothing is sent twice.
+        [Fact]
+        public void LostReplyIsNotSentAgain()
+        {
+            using (ReplyDroppingRelay relay = new ReplyDroppingRelay())
+            {
+                AppServerClient client = Connected(relay.Port);
+                object dataOut;
+                string error;
+                Assert.Equal(0, client.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
+
+                relay.DropReply = true;
+                int errorCount;
+                Assert.Throws<COMException>(() => client.AS_ApplyUpdates("LostReply", new object[] { "d1" }, 0, out errorCount, ref ownerData));
+                Assert.Equal(new object[] { "d1" }, Stub.Tables["LostReply"]);
+
+                relay.DropReply = true;
+                int before = Stub.Statements.Count;
+                Assert.Throws<COMException>(() => client.EjecutarSQL(new object[] { "INSERT INTO t" }, out dataOut, out error));
+                Assert.Equal(before + 1, Stub.Statements.Count);
+                client.Dispose();
+            }
         }
 
         [Fact]
