@@ -22,8 +22,8 @@ namespace AppServerBridge
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
@@ -545,7 +545,7 @@ namespace AppServerBridge
         {
             // Reconnect order matters: a new channel must exist before the login can be replayed
             // on it. The login data is the last one the client sent through ProgramLogin.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
 
             // This ProgramLogin call catches its own communication and timeout errors and returns
             // 0 for them, so a second connection failure here does not throw. Only a return of 1
@@ -556,15 +556,15 @@ namespace AppServerBridge
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             
 
             // The channel is replaced without closing the old one. Both values are kept so
             // reconnects can rebuild the channel the same way.
-            com = new ServiceWrapper<AppServerBridge.ServiceReference.IAppServerWcf>(valueA, valueB).Channel;
+            com = new ServiceWrapper<AppServerBridge.ServiceReference.IAppServerWcf>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, System.EventArgs e)

@@ -10,7 +10,7 @@ namespace AppServerBridge
     [ComVisible(true), Guid("F19304B6-2EC0-4A0C-A1D2-07D0FBAE2E71")]
     public interface IAppServerClient
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();

@@ -8,15 +8,15 @@ using System.Xml;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds the sessionful channel to the application server at net.tcp://{valueA}:{valueB}/.
+    /// Builds the sessionful channel to the application server at net.tcp://{host}:{port}/.
     /// </summary>
     public class ServiceWrapper<T>
     {
         private T channel;
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
-            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/"));
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + host + ":" + port + "/"));
             KnownTypesSerializerBehavior.ApplyTo(factory.Endpoint);
             channel = factory.CreateChannel();
         }
