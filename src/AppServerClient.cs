@@ -78,26 +78,26 @@ namespace AppServerBridge
             if (Params is System.DBNull)
                 Params = "";
 
-            object[] _params1;
+            object[] _params;
 
             // The DBNull test is always true here, because DBNull has already been replaced above.
             if (Params is object[] && ((Params is System.DBNull) == false))
             {
-                _params1 = ((object[])Params);
+                _params = ((object[])Params);
             }
             else
             {
                 // Any scalar Params value is wrapped, so the contract always receives an object[].
                 // For example, the value 5 is sent as { 5 }.
-                _params1 = new object[1];
-                _params1[0] = Params;
+                _params = new object[1];
+                _params[0] = Params;
             }
 
             try
             {
                 object _retorno;
-                _retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _params1, ref OwnerData);
-                // Params is cleared after the call, so values the server returns in _params1 do
+                _retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _params, ref OwnerData);
+                // Params is cleared after the call, so values the server returns in _params do
                 // not reach the caller.
                 Params = "";
                 return _retorno;
@@ -110,7 +110,7 @@ namespace AppServerBridge
             {
                 InicializaServer();
                 object _retorno;
-                _retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _params1, ref OwnerData);
+                _retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _params, ref OwnerData);
                 Params = "";
                 return _retorno;
             }
@@ -118,7 +118,7 @@ namespace AppServerBridge
             {
                 InicializaServer();
                 object _retorno;
-                _retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _params1, ref OwnerData);
+                _retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref _params, ref OwnerData);
                 Params = "";
                 return _retorno;
             }
