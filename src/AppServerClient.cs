@@ -458,9 +458,7 @@ namespace AppServerBridge
             try
             {
                 object[] _in = (object[])pDataIN;
-                int _return;
-                _return = com.GenerarRMT(_in);
-                return _return;
+                return com.GenerarRMT(_in);
             }
             catch (FaultException ex)
             {
